@@ -14,6 +14,7 @@ using System.Threading;
 using System.Windows.Resources;
 using System.Drawing.Imaging;
 using System.Drawing;
+using ViewModel = IxroRix.ViewModel;
 
 namespace WpfApplication1
 {
@@ -26,7 +27,7 @@ namespace WpfApplication1
         /// Static, so every window instance shares the same collections that the list boxes bind
         /// to.
         /// </summary>
-        static WpfApplication1.ViewModel.RenseaViewModel viewModel = new ViewModel.RenseaViewModel();
+        static ViewModel.SolraroViewModel viewModel = new ViewModel.SolraroViewModel();
         /// <summary>
         /// Keyed by StatusID, so a picture's element is built once and reused when that post is
         /// selected again.

@@ -92,11 +92,13 @@ namespace IxroRix.View.Window
             {
                 wrapList.GroupStyle.Add(new GroupStyle { ContainerStyle = (Style)this.Resources["GroupItemStyle"] });
                 wrapList.Items.GroupDescriptions.Add(new PropertyGroupDescription("StatusModel.User.UserName"));
+                WrapViewGrid.Visibility = System.Windows.Visibility.Visible;
             }
             else if (e.Key == Key.C)
             {
                 wrapList.GroupStyle.Clear();
                 wrapList.Items.GroupDescriptions.Clear();
+                WrapViewGrid.Visibility = System.Windows.Visibility.Collapsed;
             }
             base.OnKeyDown(e);
         }
@@ -109,10 +111,10 @@ namespace IxroRix.View.Window
         private void SaveSingleImage()
         {
             BusyMask.DataContext = new SavingStateViewModel { ShowState = false };
-            BusyMask.Visibility = System.Windows.Visibility.Visible;
             ImageViewModel imageVM = BigImage.DataContext as ImageViewModel;
             if (!imageVM.IsLocal)
             {
+                BusyMask.Visibility = System.Windows.Visibility.Visible;
                 WebClient client = new WebClient();
                 client.Headers.Add(HttpRequestHeader.Referer, "http://solraro.com/home");
                 client.DownloadProgressChanged += (object s, DownloadProgressChangedEventArgs e) =>
@@ -163,6 +165,7 @@ namespace IxroRix.View.Window
             {
                 GetMore(15 - viewModel.Images.Count);
             }
+            this.timer.Tick -= new EventHandler(dispatcherTimer_Tick);
             this.timer.Tick += new EventHandler(dispatcherTimer_Tick);
             this.timer.Interval = new TimeSpan(0, 0, 5);
             this.timer.Start();
@@ -571,7 +574,8 @@ namespace IxroRix.View.Window
             {
                 var awaiterResult = getImageTask.Result;
                 count += awaiterResult.Count;
-                if (count < maxCount)
+                // Once lastID is at or below 1 there is nothing older to ask for.
+                if (count < maxCount && lastID > 1)
                 {
                     getImageTask = Task.Factory.StartNew<List<XElement>>(getImageJob, tryRange);
                 }

@@ -81,9 +81,15 @@ namespace WpfApplication1
         {
             String imageUrl = urlObject.ToString();
             WebClient webClient = new WebClient();
-            // The file name is the time to the second plus the URL's extension, so two saves
-            // within one second get the same name.
-            webClient.DownloadFile(imageUrl, @"c:\\rensea\" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + Path.GetExtension(imageUrl));
+            try
+            {
+                // The file name is the time to the second plus the URL's extension, so two saves
+                // within one second get the same name.
+                webClient.DownloadFile(imageUrl, @"c:\\rensea\" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + Path.GetExtension(imageUrl));
+            }
+            catch (WebException)
+            {
+            }
             // BusyMask belongs to the UI thread, so it is hidden through the dispatcher.
             this.Dispatcher.Invoke(new Action(() => BusyMask.Visibility = Visibility.Collapsed));
         }
@@ -92,7 +98,16 @@ namespace WpfApplication1
         {
             WebClient webClient = new WebClient();
             webClient.Encoding = System.Text.Encoding.UTF8;
-            String xmlString = webClient.DownloadString("http://rensea.com/statuses/public_timeline.xml?count=50");
+            String xmlString;
+            try
+            {
+                xmlString = webClient.DownloadString("http://rensea.com/statuses/public_timeline.xml?count=50");
+            }
+            catch (WebException)
+            {
+                // Nothing is loaded and polling does not start; Refresh tries again.
+                return;
+            }
             XElement xml = XElement.Parse(xmlString);
             // The query is deferred: Count() and the foreach each run it again and build new view
             // models.
@@ -135,28 +150,36 @@ namespace WpfApplication1
             viewModel.NewImages.Clear();
             if (checkNew)
             {
-                WebClient webClient = new WebClient();
-                webClient.Encoding = System.Text.Encoding.UTF8;
-                String xmlString = webClient.DownloadString(string.Format("http://rensea.com/statuses/public_timeline.xml?since_id={0}&count=500", latestID));
-                XElement xml = XElement.Parse(xmlString);
-                var relatedImages = from status in xml.Elements("status")
-                                    where status.Element("status_type").Value == "PICTURE"
-                                    select new ViewModel.ImageViewModel(status.ToString())
-                                    {
-                                        StatusID = (long)status.Element("id"),
-                                        ImageUrl = status.Element("original_url").Value,
-                                        ThumbnailUrl = status.Element("thumbnail").Value
-                                    };
-                foreach (var image in relatedImages)
+                try
                 {
-                    viewModel.NewImages.Add(image);
-                    // Each item goes to the front, so a response of ids 5, 4, 3 ends up as 3, 4, 5
-                    // at the start of Images.
-                    viewModel.Images.Insert(0, image);
+                    WebClient webClient = new WebClient();
+                    webClient.Encoding = System.Text.Encoding.UTF8;
+                    String xmlString = webClient.DownloadString(string.Format("http://rensea.com/statuses/public_timeline.xml?since_id={0}&count=500", latestID));
+                    XElement xml = XElement.Parse(xmlString);
+                    var relatedImages = from status in xml.Elements("status")
+                                        where status.Element("status_type").Value == "PICTURE"
+                                        select new ViewModel.ImageViewModel(status.ToString())
+                                        {
+                                            StatusID = (long)status.Element("id"),
+                                            ImageUrl = status.Element("original_url").Value,
+                                            ThumbnailUrl = status.Element("thumbnail").Value
+                                        };
+                    int index = 0;
+                    foreach (var image in relatedImages)
+                    {
+                        viewModel.NewImages.Add(image);
+                        // The batch goes to the front in its own order, so a response of ids 5, 4, 3
+                        // ends up as 5, 4, 3 at the start of Images.
+                        viewModel.Images.Insert(index++, image);
+                    }
+                    // If the response has no elements, the previous since_id is kept.
+                    if (xml.HasElements)
+                        latestID = (long)xml.Elements("status").First().Element("id");
                 }
-                // If the response has no elements, the previous since_id is kept.
-                if (xml.HasElements)
-                    latestID = (long)xml.Elements("status").First().Element("id");
+                catch (WebException)
+                {
+                    // A failed poll changes nothing; the next one asks again from the same latestID.
+                }
             }
             checkNew = !checkNew;
         }
@@ -233,11 +256,11 @@ namespace WpfApplication1
             WebClient webClient = new WebClient();
             webClient.Encoding = System.Text.Encoding.UTF8;
             int added = 0;
-            // Repeats until five pictures have been added or id 1 is reached.
+            // Repeats until five pictures have been added, id 1 is reached or the server fails.
             do
             {
-                // Any failure skips that id; lastID has already been decremented, so the loop
-                // moves on.
+                // A failure to read a status skips that id; with no answer or a server error the id
+                // is put back and the loop stops, so the next GetMore asks for it again.
                 try
                 {
                     if (lastID <= 1) break;
@@ -257,6 +280,15 @@ namespace WpfApplication1
                         ++added;
                     }
 
+                }
+                catch (WebException ex)
+                {
+                    HttpWebResponse response = ex.Response as HttpWebResponse;
+                    if (response == null || (int)response.StatusCode >= 500)
+                    {
+                        ++lastID;
+                        break;
+                    }
                 }
                 catch
                 {
@@ -296,9 +328,15 @@ namespace WpfApplication1
             WebClient webClient = new WebClient();
             foreach (var image in viewModel.ConversitionImages)
             {
-                // Files are named by status id, so saving the same post again writes to the same
-                // name.
-                webClient.DownloadFile(image.ImageUrl, @"c:\\rensea\" + image.StatusID.ToString() + Path.GetExtension(image.ImageUrl));
+                try
+                {
+                    // Files are named by status id, so saving the same post again writes to the same
+                    // name.
+                    webClient.DownloadFile(image.ImageUrl, @"c:\\rensea\" + image.StatusID.ToString() + Path.GetExtension(image.ImageUrl));
+                }
+                catch (WebException)
+                {
+                }
             }
             this.Dispatcher.Invoke(new Action(() => BusyMask.Visibility = Visibility.Collapsed));
         }

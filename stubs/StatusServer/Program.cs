@@ -4,6 +4,7 @@
 // Usage: StatusServer [prefix], the prefix defaulting to http://127.0.0.1:8080/
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 string prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:8080/";
@@ -47,7 +48,7 @@ void Answer(HttpListenerRequest request, HttpListenerResponse response)
     {
         var body = new MemoryStream();
         request.InputStream.CopyTo(body);
-        Status? uploaded = Upload(body.ToArray());
+        Status? uploaded = Upload(body.ToArray(), request.ContentType);
         if (uploaded == null)
         {
             response.StatusCode = 400;
@@ -95,26 +96,30 @@ Status? Find(string path, string head)
     return statuses.FirstOrDefault(s => s.Id == id);
 }
 
-// A new picture status from an upload form: the picture part's bytes run from the blank line
-// after its filename to the closing boundary, or to the end of a form that has none. The
-// boundary is the form's first line, as the viewer's two upload methods write it.
-Status? Upload(byte[] body)
+// A new picture status from a multipart form: the boundary comes from the content type, the
+// form must end with its closing delimiter, and the picture is the part with a filename.
+Status? Upload(byte[] body, string? contentType)
 {
-    string text = Encoding.Latin1.GetString(body);
-    int fileName = text.LastIndexOf("filename=\"");
-    if (fileName < 0)
+    // Led by a line break, so that every delimiter, the first too, follows one; text[i] is body[i - 2].
+    string text = "\r\n" + Encoding.Latin1.GetString(body);
+    string delimiter = "\r\n--" + (contentType ?? "").Split("boundary=").Last();
+    if (!text.Contains(delimiter + "--"))
         return null;
-    fileName += "filename=\"".Length;
-    string extension = Path.GetExtension(text.Substring(fileName, text.IndexOf('"', fileName) - fileName));
-    string boundary = text.TrimStart('\r', '\n').Split("\r\n")[0];
-    int start = text.IndexOf("\r\n\r\n", fileName) + 4;
-    int end = text.IndexOf("\r\n--" + boundary, start);
-    if (end < 0)
-        end = text.IndexOf("\r\n" + boundary, start);
-    if (end < 0)
-        end = text.Length;
-    return new Status(statuses.Max(s => s.Id) + 1, "PICTURE", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
-        "anonymous", 0, "", body[start..end], extension);
+    int at = text.IndexOf(delimiter);
+    while (!text.Substring(at + delimiter.Length).StartsWith("--"))
+    {
+        int head = at + delimiter.Length + 2;
+        int blank = text.IndexOf("\r\n\r\n", head);
+        int next = text.IndexOf(delimiter, head);
+        if (blank < 0 || blank > next)
+            return null;
+        Match fileName = Regex.Match(text[head..blank], "filename=\"([^\"]*)\"");
+        if (fileName.Success)
+            return new Status(statuses.Max(s => s.Id) + 1, "PICTURE", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+                "anonymous", 0, "", body[(blank + 2)..(next - 2)], Path.GetExtension(fileName.Groups[1].Value));
+        at = next;
+    }
+    return null;
 }
 
 XElement ToXml(Status status, string host)

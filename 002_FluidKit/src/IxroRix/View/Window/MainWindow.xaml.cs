@@ -129,7 +129,7 @@ namespace IxroRix.View.Window
                         worker.Dispose();
                     }
                     BusyMask.Visibility = System.Windows.Visibility.Hidden;
-                    imageVM.IsLocal = true;
+                    imageVM.IsLocal = e.Error == null && !e.Cancelled;
                 };
                 client.DownloadFileAsync(new Uri(imageVM.ImageUrl), @"c:\\rensea\" + imageVM.StatusID.ToString() + Path.GetExtension(imageVM.ImageUrl), client);
             }
@@ -140,7 +140,16 @@ namespace IxroRix.View.Window
             client.Encoding = Encoding.UTF8;
 
             IEnumerable<ImageViewModel> images;
-            string xml = client.DownloadString("http://api.solraro.com/statuses/public_timeline.xml?count=50");
+            string xml;
+            try
+            {
+                xml = client.DownloadString("http://api.solraro.com/statuses/public_timeline.xml?count=50");
+            }
+            catch (WebException)
+            {
+                // Nothing is loaded and polling does not start; Refresh tries again.
+                return;
+            }
             var doc = xml.ParseToXElement();
             images = from status in doc.Elements("status")
                      where status.Element("status_type").Value == "PICTURE"
@@ -192,12 +201,11 @@ namespace IxroRix.View.Window
                 byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
                 memStream.Write(formitembytes, 0, formitembytes.Length);
             }
-            memStream.Write(boundarybytes, 0, boundarybytes.Length);
-
             string headerTemplate = "Content-Disposition: file; name=\"{0}\"; filename=\"{1}\"\r\n Content-Type: application/octet-stream\r\n\r\n";
 
             for (int i = 0; i < files.Length; i++)
             {
+                memStream.Write(boundarybytes, 0, boundarybytes.Length);
                 string header = string.Format(headerTemplate, "picture", Path.GetFileName(files[i]));
                 byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header);
                 memStream.Write(headerbytes, 0, headerbytes.Length);
@@ -211,6 +219,8 @@ namespace IxroRix.View.Window
                 }
                 fileStream.Close();
             }
+            byte[] trailerbytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+            memStream.Write(trailerbytes, 0, trailerbytes.Length);
             webrequest.ContentLength = memStream.Length;
 
             Stream requestStream = webrequest.GetRequestStream();
@@ -219,15 +229,6 @@ namespace IxroRix.View.Window
             byte[] tempBuffer = new byte[memStream.Length];
             memStream.Read(tempBuffer, 0, tempBuffer.Length);
             memStream.Close();
-
-            using (var client = new WebClient())
-            {
-                client.Headers[HttpRequestHeader.ContentType] = "file";
-                client.Encoding = System.Text.Encoding.UTF8;
-                client.Credentials = new NetworkCredential("demo_user", "<password>");
-                var responseData = client.UploadData("http://api.solraro.com/statuses/update.xml", "POST", tempBuffer);
-                var response = System.Text.Encoding.UTF8.GetString(responseData);
-            }
 
             requestStream.Write(tempBuffer, 0, tempBuffer.Length);
 
@@ -277,7 +278,7 @@ namespace IxroRix.View.Window
             webrequest.Credentials = new NetworkCredential("demo_user", "<password>");
             // Build up the post message header
             var strBuilder = new StringBuilder();
-            strBuilder.Append(boundary);
+            strBuilder.Append("--" + boundary);
             strBuilder.Append("\r\n");
             strBuilder.Append("Content-Disposition: form-data; name=\"");
             strBuilder.Append("text");
@@ -286,7 +287,7 @@ namespace IxroRix.View.Window
             strBuilder.Append("testtesttest");
             strBuilder.Append("\r\n");
 
-            strBuilder.Append(boundary);
+            strBuilder.Append("--" + boundary);
             strBuilder.Append("\r\n");
             strBuilder.Append("Content-Disposition: form-data; name=\"");
             strBuilder.Append("source");
@@ -295,7 +296,7 @@ namespace IxroRix.View.Window
             strBuilder.Append("人间风景");
             strBuilder.Append("\r\n");
 
-            strBuilder.Append(boundary);
+            strBuilder.Append("--" + boundary);
             strBuilder.Append("\r\n");
             strBuilder.Append("Content-Disposition: form-data; name=\"");
             strBuilder.Append(fileFormName);
@@ -311,10 +312,10 @@ namespace IxroRix.View.Window
             string header = strBuilder.ToString();
             byte[] postHeaderBytes = System.Text.Encoding.UTF8.GetBytes(header);
 
-            // Build the trailing boundary string as a byte array
+            // Build the closing boundary string as a byte array
             // ensuring the boundary appears on a line by itself
             byte[] boundaryBytes =
-                System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
+                System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
 
             FileStream fileStream = new FileStream(uploadfile,
                                 FileMode.Open, FileAccess.Read);
@@ -336,11 +337,15 @@ namespace IxroRix.View.Window
 
             // Write out the trailing boundary
             requestStream.Write(boundaryBytes, 0, boundaryBytes.Length);
-            WebResponse responce = webrequest.GetResponse();
-            Stream s = responce.GetResponseStream();
-            StreamReader sr = new StreamReader(s);
+            fileStream.Close();
+            requestStream.Close();
+            using (WebResponse responce = webrequest.GetResponse())
+            {
+                Stream s = responce.GetResponseStream();
+                StreamReader sr = new StreamReader(s);
 
-            return sr.ReadToEnd();
+                return sr.ReadToEnd();
+            }
         }
 
         private void dispatcherTimer_Tick(object sender, EventArgs e)
@@ -370,11 +375,12 @@ namespace IxroRix.View.Window
                                                          };
                     this.Dispatcher.Invoke(new Action(() =>
                     {
+                        int index = 0;
                         foreach (var image in images)
                         {
                             viewModel.NewImages.Add(image);
                             //重要
-                            viewModel.Images.Insert(0, image);
+                            viewModel.Images.Insert(index++, image);
                         }
                     }));
                     if (doc.HasElements)
@@ -529,6 +535,16 @@ namespace IxroRix.View.Window
                 }
                 return null;
             }
+            catch (WebException ex)
+            {
+                // A status the server refuses or lacks is skipped; no answer or a server error fails the batch.
+                HttpWebResponse response = ex.Response as HttpWebResponse;
+                if (response != null && (int)response.StatusCode < 500)
+                {
+                    return null;
+                }
+                throw;
+            }
             catch { return null; }
         }
 
@@ -541,7 +557,16 @@ namespace IxroRix.View.Window
                 imageTask[j] = Task.Factory.StartNew<XElement>(taskproc, i);
             }
             lastID -= tryRange;
-            return imageTask.Where(task => task.Result != null).Select(task => task.Result).ToList();
+            try
+            {
+                return imageTask.Where(task => task.Result != null).Select(task => task.Result).ToList();
+            }
+            catch (AggregateException)
+            {
+                // The batch's ids are put back, so the next GetMore asks for them again.
+                lastID += tryRange;
+                throw;
+            }
         }
 
         private void addImageJob(dynamic imageStatus)
@@ -572,7 +597,15 @@ namespace IxroRix.View.Window
             Task<List<XElement>> getImageTask = Task.Factory.StartNew<List<XElement>>(getImageJob, tryRange);
             while (continueTry)
             {
-                var awaiterResult = getImageTask.Result;
+                List<XElement> awaiterResult;
+                try
+                {
+                    awaiterResult = getImageTask.Result;
+                }
+                catch (AggregateException)
+                {
+                    break;
+                }
                 count += awaiterResult.Count;
                 // Once lastID is at or below 1 there is nothing older to ask for.
                 if (count < maxCount && lastID > 1)
@@ -625,6 +658,11 @@ namespace IxroRix.View.Window
 
         private void SaveConversitionImages()
         {
+            // With no pictures no download completes, so the mask would never be hidden.
+            if (viewModel.ConversitionImages.Count == 0)
+            {
+                return;
+            }
             SavingMultiImageStateViewModel saveState = new SavingMultiImageStateViewModel() 
             {
                 ShowState = true,
@@ -633,6 +671,8 @@ namespace IxroRix.View.Window
             BusyMask.DataContext = saveState;
             BusyMask.Visibility = System.Windows.Visibility.Visible;
             int closureImageCount = viewModel.ConversitionImages.Count;
+            // Cleared by a download that fails or is cancelled; then no picture is marked as saved.
+            bool allSaved = true;
             for (int i = 0; i < viewModel.ConversitionImages.Count; i++)
             {
                 WebClient client = new WebClient();
@@ -645,6 +685,7 @@ namespace IxroRix.View.Window
                 client.DownloadFileCompleted += (object s, AsyncCompletedEventArgs e) =>
                 {
                     saveState.Position += 1;
+                    allSaved &= e.Error == null && !e.Cancelled;
                     dynamic state = e.UserState;
                     WebClient worker = state.DownloadWorker;
                     if (worker != null)
@@ -653,7 +694,10 @@ namespace IxroRix.View.Window
                     }
                     if (saveState.Position == closureImageCount)
                     {
-                        viewModel.UpdateImagesIsLocalStatus();
+                        if (allSaved)
+                        {
+                            viewModel.UpdateImagesIsLocalStatus();
+                        }
                         BusyMask.Visibility = System.Windows.Visibility.Hidden;
                     }
                 };

@@ -11,8 +11,8 @@ namespace IxroRix.View.Window
     class TestConvert : IValueConverter
     {
         /// <summary>
-        /// One shared transform for every binding that uses this converter instance; each
-        /// conversion overwrites its Y.
+        /// The transform from the latest conversion; each conversion makes a new one, so bindings
+        /// that share this converter instance never share a transform.
         /// </summary>
         private TranslateTransform trans = new TranslateTransform();
 
@@ -24,7 +24,7 @@ namespace IxroRix.View.Window
 
             // Y is 8 units above the negated value, e.g. 10 gives -18. The value must be a boxed
             // double or the cast throws.
-            trans.Y = -8 - property;
+            trans = new TranslateTransform(0, -8 - property);
             return trans;
         }
 
@@ -33,7 +33,7 @@ namespace IxroRix.View.Window
         System.Globalization.CultureInfo culture)
         {
             double property = (double)value;      //要驱动反射效果的属性 
-            trans.Y = -8 - property;
+            trans = new TranslateTransform(0, -8 - property);
             return trans;
         }
     }

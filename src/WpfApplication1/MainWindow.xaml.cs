@@ -56,7 +56,7 @@ namespace WpfApplication1
         {
             InitializeComponent();
             this.DataContext = viewModel;
-            BigImage.MouseDown += new MouseButtonEventHandler(a_MouseDown);
+            BigImage.MouseDown += new MouseButtonEventHandler(BigImage_MouseDown);
             if (!Directory.Exists(@"c:\\rensea\"))
             {
                 Directory.CreateDirectory(@"c:\\rensea\");
@@ -66,7 +66,7 @@ namespace WpfApplication1
 
         }
 
-        void a_MouseDown(object sender, MouseButtonEventArgs e)
+        void BigImage_MouseDown(object sender, MouseButtonEventArgs e)
         {
             PopupTools.IsOpen = true;
         }
@@ -212,9 +212,9 @@ namespace WpfApplication1
                                         ImageUrl = status.Element("original_url").Value,
                                         ThumbnailUrl = status.Element("thumbnail").Value
                                     };
-                foreach (var ril in relatedImages)
+                foreach (var relatedImage in relatedImages)
                 {
-                    viewModel.ConversitionImages.Add(ril);
+                    viewModel.ConversitionImages.Add(relatedImage);
                 }
             }
             catch (WebException)

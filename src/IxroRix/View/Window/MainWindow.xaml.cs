@@ -53,7 +53,7 @@ namespace IxroRix.View.Window
 
             DataContext = viewModel;
             BigImage.DataContext = null;
-            BigImage.MouseDown += new MouseButtonEventHandler(a_MouseDown);
+            BigImage.MouseDown += new MouseButtonEventHandler(BigImage_MouseDown);
             if (!Directory.Exists(@"c:\\rensea\"))
             {
                 Directory.CreateDirectory(@"c:\\rensea\");
@@ -103,7 +103,7 @@ namespace IxroRix.View.Window
             base.OnKeyDown(e);
         }
 
-        void a_MouseDown(object sender, MouseButtonEventArgs e)
+        void BigImage_MouseDown(object sender, MouseButtonEventArgs e)
         {
             PopupTools.IsOpen = true;
         }
@@ -514,7 +514,7 @@ namespace IxroRix.View.Window
             }
         }
 
-        private XElement taskproc(object i)
+        private XElement getImageStatus(object i)
         {
             long current_status_id = (long)i;
             try
@@ -554,7 +554,7 @@ namespace IxroRix.View.Window
             var imageTask = new Task<XElement>[tryRange];
             for (long i = lastID - tryRange, j = tryRange - 1; i < lastID; i++, j--)
             {
-                imageTask[j] = Task.Factory.StartNew<XElement>(taskproc, i);
+                imageTask[j] = Task.Factory.StartNew<XElement>(getImageStatus, i);
             }
             lastID -= tryRange;
             try

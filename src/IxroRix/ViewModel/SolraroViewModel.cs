@@ -41,7 +41,7 @@ namespace IxroRix.ViewModel
         /// 当前图片
         /// </summary>
         public static readonly DependencyProperty CurrentImageProperty =
-            DependencyProperty.Register("CurrentImage", typeof(ImageViewModel), typeof(SolraroViewModel), new FrameworkPropertyMetadata((PropertyChangedCallback)null));
+            DependencyProperty.Register("CurrentImage", typeof(ImageViewModel), typeof(SolraroViewModel), new FrameworkPropertyMetadata(null));
         /// <summary>
         /// 界面左上角的状态数据
         /// </summary>

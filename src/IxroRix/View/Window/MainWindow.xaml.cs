@@ -329,8 +329,7 @@ namespace IxroRix.View.Window
             requestStream.Write(postHeaderBytes, 0, postHeaderBytes.Length);
 
             // Write out the file contents
-            byte[] buffer = new Byte[checked((uint)Math.Min(4096,
-                                     (int)fileStream.Length))];
+            byte[] buffer = new Byte[Math.Min(4096, (int)fileStream.Length)];
             int bytesRead = 0;
             while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)
                 requestStream.Write(buffer, 0, bytesRead);
